@@ -77,9 +77,16 @@ namespace VellaZa
             }
             
             if(privateFontCollection.Families.Length > 0)
-                return new Font(privateFontCollection.Families[0], size, style);
-            else
-                return new Font("Tahoma", size, style);
+            {
+                Font font = new Font(privateFontCollection.Families[0], size, style);
+                try { if (font.Height > 0) return font; }
+                catch (ArgumentException)
+                {
+                    // زیر Mono (libgdiplus با pango) فونت لود شده از حافظه قابل استفاده نیست؛ فونت پیش‌فرض استفاده می‌شه
+                    m_Log.AddReportLog("Vazirmatn font is not usable here, using Tahoma", 2, 3);
+                }
+            }
+            return new Font("Tahoma", size, style);
         }
         //*****************************************************************
         // دریافت connection_String پایگاه داده
@@ -711,7 +718,7 @@ m_Log.AddReportLog("UpdateUpdateFileForNorvivex - Version: " + updateNumber, 1, 
 
         //*****************************************************************
         // Run backup in silent mode via autoUpdate.xml
-        private static void RunBackupSilent(bool noBackupMode = false)
+        internal static void RunBackupSilent(bool noBackupMode = false)
         {
             try
             {
