@@ -134,6 +134,7 @@ namespace VellaZa.Tests
         public void Window_UpdateStep_BacksUpAndDownloads()
         {
             PublishNewerRelease();
+            m_Box.AddDatabase();
             Program.m_Log = new clsLog("VellaZa");
             Program.currentDir = m_Box.Install + "/";
             Program.backupPath = Path.Combine(m_Box.Root, "install_backup");
@@ -144,6 +145,7 @@ namespace VellaZa.Tests
 
             Assert.Equal(new[] { "b.txt", "sub/c.txt" }, Sandbox.Files(Path.Combine(m_Box.Install, "AutoUpdate")));
             Assert.True(File.Exists(Path.Combine(Program.backupPath, "backup_log.txt")));
+            Assert.Equal(1L, Sandbox.Sql("SELECT COUNT(*) FROM TF_AutoUpdateLog"));
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using MySqlConnector;
 using Xunit;
 
 namespace VellaZa.Tests
@@ -85,6 +86,27 @@ namespace VellaZa.Tests
             CopyTree(Release, Site);
             File.Delete(Path.Combine(Site, "VellaZa.exe"));
             File.WriteAllText(Path.Combine(Site, "Check_Update_Server"), "");
+        }
+
+        // The database of the shipped Config/NorvivexServer.xml: runs SQL with values @p0, @p1, ... and returns the first value
+        public static object Sql(string sql, params object[] values)
+        {
+            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "NorvivexServer.xml");
+            using (var connection = new MySqlConnection(System.Xml.Linq.XDocument.Load(config).Root.Element("ConnectionString").Value))
+            using (var command = new MySqlCommand(sql, connection))
+            {
+                for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
+                connection.Open();
+                return command.ExecuteScalar();
+            }
+        }
+
+        // Config/NorvivexServer.xml in the install folder, an empty update log and a licence row for this machine
+        public void AddDatabase()
+        {
+            CopyTree(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config"), Path.Combine(Install, "Config"));
+            Sql("DELETE FROM TF_AutoUpdateLog; DELETE FROM TF_Licence; INSERT INTO TF_Licence (MachineCode) VALUES (@p0)",
+                TFLicenceGeneralTools.clsCheck.GetMachineCode("", false));
         }
 
         public static string[] Files(string dir) =>
