@@ -15,4 +15,5 @@ trap "kill $!" EXIT
 sleep 1
 display=(); [ -n "${DISPLAY:-}" ] || display=(xvfb-run -a)
 cd "${VELLAZA_DIR:-src/bin/Debug}"
-http_proxy="http://127.0.0.1:$port" "${display[@]}" mono VellaZa.exe "$@"
+# the self-update starts the downloaded VellaZaUpdate.exe and ends: keep the server and display until that copy ends too
+http_proxy="http://127.0.0.1:$port" "${display[@]}" bash -c 'mono VellaZa.exe "$@"; while pgrep -f "VellaZaUpdate[.]exe" >/dev/null; do sleep 1; done' bash "$@"

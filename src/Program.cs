@@ -461,12 +461,13 @@ namespace VellaZa
                     string currentExe = Assembly.GetExecutingAssembly().Location;
                     string currentExeName = Path.GetFileNameWithoutExtension(currentExe);
 
-                    // If this instance is VellaZa.exe, download VellaZa.exe and run it
+                    // If this instance is VellaZa.exe, download the newest VellaZa.exe beside it as VellaZaUpdate.exe and run that;
+                    // the running file stays, and VellaZaUpdate.exe (not being VellaZa) goes on with the update
                     if (currentExeName.Equals("VellaZa", StringComparison.OrdinalIgnoreCase))
                     {
                         try
                         {
-                            string tempExePath = Path.Combine(currentDir, "VellaZa.exe");
+                            string tempExePath = Path.Combine(currentDir, "VellaZaUpdate.exe");
                             if (File.Exists(tempExePath)) File.Delete(tempExePath);
                             string downloadUrl = UPDATE_URL + "/VellaZa.exe";
                             m_Log.AddReportLog("Downloading VellaZa.exe from: " + downloadUrl, 1, 3);
@@ -474,7 +475,7 @@ namespace VellaZa
                             {
                                 throw new Exception("Could not download VellaZa.exe");
                             }
-                            m_Log.AddReportLog("Downloaded VellaZa.exe successfully", 1, 3);
+                            m_Log.AddReportLog("Downloaded VellaZa.exe successfully as " + tempExePath, 1, 3);
                             System.Diagnostics.Process.Start(tempExePath, args.Length > 0 ? string.Join(" ", args) : "");
                             return;
                         }
@@ -1056,7 +1057,7 @@ m_Log.AddReportLog("UpdateUpdateFileForNorvivex - Version: " + updateNumber, 1, 
                     {
                         string fileName = Path.GetFileName(file);
                         
-                        // حذف فایل‌های خاص مانند autoUpdate.xml, autoupdate.xml, VellaZa.exe و VellaZa.exe و UPDATE
+                        // حذف فایل‌های خاص مانند autoUpdate.xml, autoupdate.xml, VellaZa.exe و VellaZaUpdate.exe و UPDATE
                         if (excludedFiles.Contains(fileName))
                         {
                             m_Log.AddReportLog("Skipping excluded file: " + fileName, 1, 3);

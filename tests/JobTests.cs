@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using MSILog;
 using Xunit;
@@ -99,10 +101,32 @@ namespace VellaZa.Tests
             Assert.Equal(m_Time.AddHours(1), File.GetLastWriteTime(Path.Combine(m_Box.Install, "AutoUpdate", "b.txt")));
             Assert.False(File.Exists(Path.Combine(m_Box.Install, "x.txt")));
             Assert.Contains("Skipping file outside install folder: ../x.txt", log);
+            Assert.Contains("Error in self-update process: Could not download VellaZa.exe", log);
+            Assert.True(File.Exists(Path.Combine(m_Box.Install, "VellaZa.exe")));
             string[] backup = Sandbox.Files(Directory.GetDirectories(m_Box.Root, "install_*").Single());
             Assert.Contains("a.txt", backup);
             Assert.Contains("backup_log.txt", backup);
             Assert.DoesNotContain(backup, f => f.StartsWith("AutoUpdate"));
+        }
+
+        [Fact]
+        public void SelfUpdate_StartsTheDownloadedCopyOnceAndKeepsTheUpdater()
+        {
+            PublishNewerRelease();
+            File.Copy(Path.Combine(m_Box.Release, "VellaZa.exe"), Path.Combine(m_Box.Site, "VellaZa.exe"));
+            int published = m_Box.Log.Length;
+
+            m_Box.Run(m_Box.Install, "-silent");
+            for (int i = 0; i < 300 && !m_Box.Log.Contains("Update check completed"); i++) Thread.Sleep(200);
+            Thread.Sleep(2000); // a further copy would have started by now
+            string log = m_Box.Log.Substring(published);
+
+            Assert.True(File.Exists(Path.Combine(m_Box.Install, "VellaZa.exe")));
+            Assert.Contains("Executable path: " + Path.Combine(m_Box.Install, "VellaZaUpdate.exe"), log);
+            Assert.Equal(2, Regex.Matches(log, "VellaZa started").Count);
+            Assert.Equal(1, Regex.Matches(log, "Running in silent mode").Count);
+            Assert.Equal(new[] { "b.txt", "sub/c.txt" }, Sandbox.Files(Path.Combine(m_Box.Install, "AutoUpdate")));
+            Assert.Single(Directory.GetDirectories(m_Box.Root, "install_*"));
         }
 
         [Fact]
