@@ -38,7 +38,7 @@ namespace VellaZa.Tests
             Assert.Equal(1L, Sandbox.Sql("SELECT COUNT(*) FROM TF_AutoUpdateLog"));
             Assert.Equal(pc.GetYear(now) * 10000 + pc.GetMonth(now) * 100 + pc.GetDayOfMonth(now), Sandbox.Sql("SELECT `Date` FROM TF_AutoUpdateLog"));
             int time = (int)Sandbox.Sql("SELECT `Time` FROM TF_AutoUpdateLog");
-            Assert.InRange(time, now.Hour * 10000 + now.Minute * 100 + now.Second - 100, now.Hour * 10000 + now.Minute * 100 + now.Second + 100);
+            Assert.InRange((new TimeSpan(time / 10000, time / 100 % 100, time % 100) - now.TimeOfDay).TotalSeconds, -1, 60);
             Assert.Equal(Sandbox.Sql("SELECT TF_Id FROM TF_Licence"), Sandbox.Sql("SELECT MachineCodePointer FROM TF_AutoUpdateLog"));
             Assert.Equal("0 0 " + Environment.MachineName, Sandbox.Sql("SELECT CONCAT(isServer + 0, ' ', isRecorder + 0, ' ', PC_Name) FROM TF_AutoUpdateLog"));
         }
