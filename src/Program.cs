@@ -358,11 +358,11 @@ namespace VellaZa
         private static bool Check_Update_Url()
         {
             string tempDir = Path.GetTempPath();
-            string tempXml = Path.Combine(tempDir, "Check_Update_Server");
+            string tempFile = Path.Combine(tempDir, "Check_Update_Server");
 
             // تست https
             m_Log.AddReportLog("Check_https_Update_Url: " + https_UPDATE_URL + "/Check_Update_Server", 1, 3);                
-            if (DownloadFile(https_UPDATE_URL + "/Check_Update_Server", tempXml))
+            if (DownloadFile(https_UPDATE_URL + "/Check_Update_Server", tempFile))
             {
                 m_Log.AddReportLog("Check_Update_Url https is ok", 1, 3);
                 UPDATE_URL = https_UPDATE_URL;
@@ -371,7 +371,7 @@ namespace VellaZa
             
             // اگر https کار نکرد، تست http
             m_Log.AddReportLog("Check_http_Update_Url: " + http_UPDATE_URL+ "/Check_Update_Server", 1, 3);
-            if (DownloadFile(http_UPDATE_URL + "/Check_Update_Server", tempXml))
+            if (DownloadFile(http_UPDATE_URL + "/Check_Update_Server", tempFile))
             {
                 m_Log.AddReportLog("Check_Update_Url http is ok", 1, 3);
                 UPDATE_URL = http_UPDATE_URL;
@@ -603,7 +603,6 @@ namespace VellaZa
                 string[] excludedFolders = Config.ExcludedFolders;
                 m_Log.AddReportLog("Excluded folders: " + string.Join(", ", excludedFolders), 1, 3);
 
-                string[] args = Environment.GetCommandLineArgs();
                 if(excludedFolders.Length > 0)
                 {
                     m_Log.AddReportLog("Excluded folders: " + string.Join(", ", excludedFolders), 1, 3);
@@ -672,7 +671,7 @@ namespace VellaZa
                 File.WriteAllLines(updatePath, lines);
 
                 m_Log.AddReportLog("UpdateUpdateFileForNorvivex - Updated UPDATE file: " + updatePath, 1, 3);
-m_Log.AddReportLog("UpdateUpdateFileForNorvivex - Version: " + updateNumber, 1, 3);
+                m_Log.AddReportLog("UpdateUpdateFileForNorvivex - Version: " + updateNumber, 1, 3);
                 m_Log.AddReportLog("UpdateUpdateFileForNorvivex - Script:0 written", 1, 3);
             }
             catch (Exception ex)
