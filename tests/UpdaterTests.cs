@@ -12,7 +12,7 @@ using Xunit;
 
 namespace VellaZa.Tests
 {
-    public class JobTests : IDisposable
+    public class UpdaterTests : IDisposable
     {
         private readonly Sandbox m_Box = new Sandbox();
         private static readonly DateTime m_Time = new DateTime(2025, 3, 1, 10, 0, 0);
